@@ -20,10 +20,6 @@ SQLRETURN SQL_API SQLExecDirect(SQLHSTMT stmt, SQLCHAR *sql, SQLINTEGER len)
     {
         next = (ExecDirectFn)dlsym(RTLD_NEXT, "SQLExecDirect");
     }
-    if (sql == NULL)
-    {
-        return next(stmt, sql, len);
-    }
     size_t n = len == SQL_NTS ? strlen((char *)sql) : (size_t)len;
     char *out = malloc(n + 1);
     if (out == NULL)
