@@ -159,10 +159,12 @@ namespace NUTSUB116
                         // connection; an exception here leaves it open, and the catch below only
                         // rolls back.
                         OdbcDataReader dr = cmdQueryN1030.ExecuteReader();
+                        bool hasRows = dr.HasRows;
+                        dr.Close();
 
                         // An existing key is updated in place and a missing one is inserted, so
                         // rerunning the job leaves one row per key.
-                        if (dr.HasRows)
+                        if (hasRows)
                         {
                             SetParamToCmd(cmdUpdateN1030, sbt);
                             cmdUpdateN1030.ExecuteNonQuery();
@@ -172,8 +174,6 @@ namespace NUTSUB116
                             SetParamToCmd(cmdInsertN1030, sbt);
                             cmdInsertN1030.ExecuteNonQuery();
                         }
-
-                        dr.Close();
                     }
 
                     // Assigned after the first loop but before the second loop runs, so every
@@ -187,8 +187,10 @@ namespace NUTSUB116
                     {
                         cmdQueryN2030.Parameters["DATASBT"].Value = sbt.strDataBt;
                         OdbcDataReader dr = cmdQueryN2030.ExecuteReader();
+                        bool hasRows = dr.HasRows;
+                        dr.Close();
 
-                        if (dr.HasRows)
+                        if (hasRows)
                         {
                             SetParamToCmd(cmdUpdateN2030, sbt);
                             cmdUpdateN2030.ExecuteNonQuery();
@@ -198,8 +200,6 @@ namespace NUTSUB116
                             SetParamToCmd(cmdInsertN2030, sbt);
                             cmdInsertN2030.ExecuteNonQuery();
                         }
-
-                        dr.Close();
                     }
 
                     trans.Commit();
