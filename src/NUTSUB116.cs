@@ -152,7 +152,7 @@ namespace NUTSUB116
                     cmdInsertN1030.Transaction = trans;
 
                     /* データ種別テーブル（通常） */
-                    foreach (NUTSUB116.ServiceSBT sbt in strServiceSBT_Table)
+                    foreach (ServiceSBT sbt in strServiceSBT_Table)
                     {
                         cmdQueryN1030.Parameters["DATASBT"].Value = sbt.strDataBt;
                         // The reader must be closed before the update or insert runs on the same
@@ -183,7 +183,7 @@ namespace NUTSUB116
                     cmdInsertN2030.Transaction = trans;
 
                     /* データ種別テーブル（印刷用紙ID別管理） */
-                    foreach (NUTSUB116.ServiceSBT sbt in strServiceSBT_Table02)
+                    foreach (ServiceSBT sbt in strServiceSBT_Table02)
                     {
                         cmdQueryN2030.Parameters["DATASBT"].Value = sbt.strDataBt;
                         OdbcDataReader dr = cmdQueryN2030.ExecuteReader();
@@ -230,7 +230,7 @@ namespace NUTSUB116
         /// Parameters are set by name, so the order in which they were added to each command does
         /// not matter here.
         /// </summary>
-        static private void SetParamToCmd(OdbcCommand cmd, NUTSUB116.ServiceSBT sbt)
+        static private void SetParamToCmd(OdbcCommand cmd, ServiceSBT sbt)
         {
             cmd.Parameters["DATASBT"].Value = sbt.strDataBt;
             cmd.Parameters["DATASBTNM"].Value = sbt.strDatasBtnm;
