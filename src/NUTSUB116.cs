@@ -25,13 +25,13 @@ namespace NUTSUB116
         /// </summary>
         public struct ServiceSBT //データ種別構造体
         {
-            public string strDataBt;							//データ種別
-            public string strDatasBtnm;							//データ種別名
+            public string strDataSbt;							//データ種別
+            public string strDataSbtNm;							//データ種別名
             //Constructor
-            public ServiceSBT(String DataBt, String DatasBtnm)
+            public ServiceSBT(String DataSbt, String DataSbtNm)
             {
-                strDataBt = DataBt;
-                strDatasBtnm = DatasBtnm;
+                strDataSbt = DataSbt;
+                strDataSbtNm = DataSbtNm;
             }
         }
 
@@ -154,7 +154,7 @@ namespace NUTSUB116
                     /* データ種別テーブル（通常） */
                     foreach (ServiceSBT sbt in strServiceSBT_Table)
                     {
-                        cmdQueryN1030.Parameters["DATASBT"].Value = sbt.strDataBt;
+                        cmdQueryN1030.Parameters["DATASBT"].Value = sbt.strDataSbt;
                         // The reader must be closed before the update or insert runs on the same
                         // connection; an exception here leaves it open, and the catch below only
                         // rolls back.
@@ -185,7 +185,7 @@ namespace NUTSUB116
                     /* データ種別テーブル（印刷用紙ID別管理） */
                     foreach (ServiceSBT sbt in strServiceSBT_Table02)
                     {
-                        cmdQueryN2030.Parameters["DATASBT"].Value = sbt.strDataBt;
+                        cmdQueryN2030.Parameters["DATASBT"].Value = sbt.strDataSbt;
                         OdbcDataReader dr = cmdQueryN2030.ExecuteReader();
                         bool hasRows = dr.HasRows;
                         dr.Close();
@@ -232,8 +232,8 @@ namespace NUTSUB116
         /// </summary>
         static private void SetParamToCmd(OdbcCommand cmd, ServiceSBT sbt)
         {
-            cmd.Parameters["DATASBT"].Value = sbt.strDataBt;
-            cmd.Parameters["DATASBTNM"].Value = sbt.strDatasBtnm;
+            cmd.Parameters["DATASBT"].Value = sbt.strDataSbt;
+            cmd.Parameters["DATASBTNM"].Value = sbt.strDataSbtNm;
         }
 
         /// <summary>
